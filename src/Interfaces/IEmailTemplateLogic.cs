@@ -21,8 +21,8 @@ public interface IEmailTemplateLogic<TKey> where TKey : struct, IEquatable<TKey>
     Task<TEmailTemplateViewModel> GetEmailTemplate<TEmailTemplateViewModel, TTemplate>(TKey id, CancellationToken cancellationToken = default) where TEmailTemplateViewModel : EmailTemplateViewModel<TKey, TTemplate>, new() where TTemplate : class, IEmailTemplate<TKey>, new();
     IEmailTemplate<TKey> NewEmailTemplate();
     Task<IEmailTemplate<TKey>> SaveEmailTemplate(IEmailTemplate<TKey> vm);
-    Task<EmailTemplateRenderResult> RenderEmailTemplate(TKey id, object data, CancellationToken cancellationToken = default);
-    Task<EmailTemplateRenderResult> PreviewEmailTemplate(IEmailTemplate<TKey> template, object data);
+    Task<TemplateRenderResult> RenderEmailTemplate(TKey id, object data, CancellationToken cancellationToken = default);
+    Task<TemplateRenderResult> PreviewEmailTemplate(IEmailTemplate<TKey> template, object data);
     Task<List<EmailTemplateField>> GetTemplateFields(TKey id);
     Task<List<EmailTemplateField>> GetTemplateFieldsFromType(string templateType);
     Task<EmailTemplateMetadata> GetTemplateMetadata(TKey id);

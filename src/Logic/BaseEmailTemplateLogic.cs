@@ -102,19 +102,19 @@ public class BaseEmailTemplateLogic<TKey>(
         }
     }
 
-    public virtual async Task<EmailTemplateRenderResult> RenderEmailTemplate(TKey id, object data, CancellationToken cancellationToken = default)
+    public virtual async Task<TemplateRenderResult> RenderEmailTemplate(TKey id, object data, CancellationToken cancellationToken = default)
     {
         var template = await db.EmailTemplate.Where(t => t.IDEmailTemplate.Equals(id)).FirstOrDefaultAsync(cancellationToken);
 
         if (template == null)
-            return new EmailTemplateRenderResult { IsSuccess = false, ErrorMessage = $"Template with ID {id} not found" };
+            return new TemplateRenderResult { IsSuccess = false, ErrorMessage = $"Template with ID {id} not found" };
 
         // Rendering an already loaded template goes through the preview path, so both share the
         // same error handling.
         return await PreviewEmailTemplate(template, data);
     }
 
-    public virtual async Task<EmailTemplateRenderResult> PreviewEmailTemplate(IEmailTemplate<TKey> template, object data)
+    public virtual async Task<TemplateRenderResult> PreviewEmailTemplate(IEmailTemplate<TKey> template, object data)
     {
         try
         {
@@ -123,7 +123,7 @@ public class BaseEmailTemplateLogic<TKey>(
             var renderedSubject = await templateRenderer.RenderAsync(template.Subject ?? "", data);
             var renderedBody = await templateRenderer.RenderAsync(template.EmailBody ?? "", data);
 
-            return new EmailTemplateRenderResult
+            return new TemplateRenderResult
             {
                 IsSuccess = true,
                 RenderedSubject = renderedSubject,
@@ -134,7 +134,7 @@ public class BaseEmailTemplateLogic<TKey>(
         {
             // Any renderer exception becomes a failed result carrying only its message; callers
             // must check IsSuccess instead of catching.
-            return new EmailTemplateRenderResult
+            return new TemplateRenderResult
             {
                 IsSuccess = false,
                 ErrorMessage = ex.Message
