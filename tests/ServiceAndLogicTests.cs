@@ -118,4 +118,16 @@ public class ServiceAndLogicTests(WebApplicationFactory<Program> factory) : ICla
         var badSyntax = logic.ValidateEmailTemplate(Order("{{#if a}}", "ok"));
         Assert.StartsWith("Invalid template syntax", Assert.Single(badSyntax.Errors["Subject"]));
     }
+
+    [Fact]
+    public async Task Renderer_helpers_format_compare_and_compute()
+    {
+        var result = await Get<IEmailTemplateLogic<int>>().PreviewEmailTemplate(Order("{{uppercase A}}",
+            "{{formatDate When 'yyyy-MM-dd'}}|{{formatNumber N 2}}|{{#ifEquals A 'x'}}yes{{else}}no{{/ifEquals}}|{{default Blank 'none'}}|"
+            + "{{truncate Text 8}}|{{join Items '-'}}|{{add 2 3}}|{{divide 1 0}}|{{percentage 1 4}}"),
+            new { When = new DateTime(2026, 1, 2), N = 1234.5m, A = "x", Blank = "", Text = "abcdefghijkl", Items = new[] { "a", "b" } });
+        Assert.True(result.IsSuccess, result.ErrorMessage);
+        Assert.Equal("X", result.RenderedSubject);
+        Assert.Equal("2026-01-02|1,234.50|yes|none|abcde...|a-b|5||25.0%", result.RenderedBody);
+    }
 }
