@@ -114,6 +114,21 @@ public class ApiTests(WebApplicationFactory<Program> factory) : IClassFixture<We
     }
 
     [Fact]
+    public async Task Preview_walks_posted_lists_and_nested_objects()
+    {
+        var request = """
+            {"templateType":"Order","subject":"{{Customer.Name}}",
+             "emailBody":"{{#each Items}}[{{this}}]{{/each}} joined={{join Items \", \"}}",
+             "sampleData":{"Items":["a","b"],"Customer":{"Name":"Ann"}}}
+            """;
+        var result = await Json(await client.PostAsync(Base + "Preview", new StringContent(request, System.Text.Encoding.UTF8, "application/json")));
+        Assert.Equal("Ann", result.GetProperty("renderedSubject").GetString());
+        var body = result.GetProperty("renderedBody").GetString();
+        Assert.Contains("[a][b]", body);
+        Assert.Contains("a, b", body);
+    }
+
+    [Fact]
     public async Task Fields_lists_the_view_model_properties()
     {
         var result = await Json(await client.GetAsync(Base + "Fields?templateType=Order"));

@@ -7,6 +7,7 @@
  * body first, treats a default key as a create, then reloads the stored template through
  * GetByIdCoreAsync, so overriding that method also changes Save's response.
  */
+using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
@@ -564,7 +565,9 @@ namespace Talrenia.EmailTemplate.Angular.Controllers
             previewTemplate.EmailTemplateType = request.TemplateType ?? "Generic";
 
             // Without sample data the template is rendered against an empty dictionary.
-            var sampleData = request.SampleData ?? new Dictionary<string, object>();
+            // Posted values arrive as JsonElement, which the renderer cannot walk, so they are
+            // turned into plain dictionaries, lists and values first.
+            var sampleData = (request.SampleData ?? new Dictionary<string, object>()).ToDictionary(p => p.Key, p => ToPlainValue(p.Value));
             var renderResult = await _templateLogic.PreviewEmailTemplate(previewTemplate, sampleData);
 
             // Render failures come back as data, not exceptions: IsSuccess false maps to IsValid
@@ -576,6 +579,24 @@ namespace Talrenia.EmailTemplate.Angular.Controllers
                 RenderedSubject = renderResult.RenderedSubject,
                 IsValid = renderResult.IsSuccess,
                 Errors = renderResult.IsSuccess ? new List<string>() : new List<string> { renderResult.ErrorMessage ?? "Unknown error" }
+            };
+        }
+
+        private static object ToPlainValue(object value)
+        {
+            if (value is not JsonElement element)
+            {
+                return value;
+            }
+
+            return element.ValueKind switch
+            {
+                JsonValueKind.Object => element.EnumerateObject().ToDictionary(p => p.Name, p => ToPlainValue(p.Value)),
+                JsonValueKind.Array => element.EnumerateArray().Select(e => ToPlainValue(e)).ToList(),
+                JsonValueKind.String => element.GetString(),
+                JsonValueKind.Number => element.GetDecimal(),
+                JsonValueKind.True or JsonValueKind.False => element.GetBoolean(),
+                _ => null
             };
         }
 
