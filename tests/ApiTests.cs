@@ -134,6 +134,11 @@ public class ApiTests(WebApplicationFactory<Program> factory) : IClassFixture<We
         var result = await Json(await client.GetAsync(Base + "Fields?templateType=Order"));
         var names = result.GetProperty("availableFields").EnumerateArray().Select(f => f.GetProperty("name").GetString()).ToList();
         Assert.Equal(["CustomerName", "Items", "OrderDate", "OrderNumber", "Total"], names);
+
+        var tree = await Json(await client.GetAsync(Base + "Fields?templateType=Tree"));
+        var treeNames = tree.GetProperty("availableFields").EnumerateArray().Select(f => f.GetProperty("name").GetString()).ToList();
+        Assert.Contains("Replies", treeNames);
+        Assert.Contains("Meta.Customer.Name", treeNames);
     }
 
     [Fact]
@@ -142,6 +147,13 @@ public class ApiTests(WebApplicationFactory<Program> factory) : IClassFixture<We
         var data = (await Json(await client.GetAsync(Base + "SampleData?templateType=Order"))).GetProperty("sampleData");
         Assert.Equal(JsonValueKind.Number, data.GetProperty("OrderNumber").ValueKind);
         Assert.Equal(JsonValueKind.Array, data.GetProperty("Items").ValueKind);
+
+        var tree = (await Json(await client.GetAsync(Base + "SampleData?templateType=Tree"))).GetProperty("sampleData");
+        Assert.Equal("Name", tree.GetProperty("Parent").GetProperty("Name").GetString());
+        Assert.Equal(JsonValueKind.Null, tree.GetProperty("Parent").GetProperty("Parent").ValueKind);
+        Assert.Equal(2, tree.GetProperty("Replies").GetArrayLength());
+        Assert.Equal(JsonValueKind.Null, tree.GetProperty("Scores").ValueKind);
+        Assert.Equal(JsonValueKind.Array, tree.GetProperty("Labels").ValueKind);
     }
 
     [Fact]
@@ -156,7 +168,7 @@ public class ApiTests(WebApplicationFactory<Program> factory) : IClassFixture<We
     [Fact]
     public async Task Types_lists_the_marked_view_models()
     {
-        Assert.Equal(["Order"], await client.GetFromJsonAsync<List<string>>(Base + "Types"));
+        Assert.Equal(["Order", "Tree"], await client.GetFromJsonAsync<List<string>>(Base + "Types"));
     }
 
     [Fact]
@@ -172,4 +184,16 @@ public class ApiTests(WebApplicationFactory<Program> factory) : IClassFixture<We
         Assert.StartsWith("Subject:", errors[0]);
         Assert.StartsWith("Body:", errors[1]);
     }
+}
+
+/// <summary>A view model that refers to itself and has array and dictionary properties.</summary>
+[Talrenia.EmailNote.Helpers.EmailViewModel("Tree")]
+public class TreeViewModel
+{
+    public string Name { get; set; }
+    public TreeViewModel Parent { get; set; }
+    public List<TreeViewModel> Replies { get; set; } = new();
+    public int[] Scores { get; set; }
+    public Dictionary<string, string> Labels { get; set; }
+    public Dictionary<string, object> Meta { get; set; } = new() { ["Customer"] = new Dictionary<string, object> { ["Name"] = "Ann" } };
 }

@@ -1,7 +1,9 @@
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Talrenia.EmailNote.Data;
+using Talrenia.EmailTemplate.Angular.Extensions;
 using Talrenia.EmailTemplate.Angular.Interfaces;
+using Talrenia.EmailTemplate.Angular.Logic;
 
 namespace Talrenia.EmailTemplate.Angular.Tests;
 
@@ -74,6 +76,22 @@ public class ServiceAndLogicTests(WebApplicationFactory<Program> factory) : ICla
         Assert.Equal(SiteUrl, data["SiteUrl"]);
         Assert.True(data.ContainsKey("OrderNumber"));
         Assert.True(data.ContainsKey("Items"));
+
+        var tree = await Get<IEmailTemplateService<int>>().GetSampleDataAsync("Tree");
+        var parent = Assert.IsType<Dictionary<string, object>>(tree["Parent"]);
+        Assert.Null(parent["Parent"]);
+        Assert.Null(tree["Scores"]);
+        Assert.Empty(Assert.IsType<List<object>>(tree["Labels"]));
+    }
+
+    private class CustomLogic(IEmailNoteDbContext<int> db, ITemplateRenderer renderer) : BaseEmailTemplateLogic<int>(db, renderer);
+
+    [Fact]
+    public void AddEmailTemplateService_keeps_a_logic_registered_before_it()
+    {
+        var services = new ServiceCollection().AddEmailTemplateServices<int, CustomLogic>()
+            .AddEmailTemplateService<Example.ExampleEmailTemplateService, int>();
+        Assert.Equal(typeof(CustomLogic), services.Last(d => d.ServiceType == typeof(IEmailTemplateLogic<int>)).ImplementationType);
     }
 
     [Fact]
@@ -124,10 +142,10 @@ public class ServiceAndLogicTests(WebApplicationFactory<Program> factory) : ICla
     {
         var result = await Get<IEmailTemplateLogic<int>>().PreviewEmailTemplate(Order("{{uppercase A}}",
             "{{formatDate When 'yyyy-MM-dd'}}|{{formatNumber N 2}}|{{#ifEquals A 'x'}}yes{{else}}no{{/ifEquals}}|{{default Blank 'none'}}|"
-            + "{{truncate Text 8}}|{{join Items '-'}}|{{add 2 3}}|{{divide 1 0}}|{{percentage 1 4}}"),
+            + "{{truncate Text 8}}|{{join Items '-'}}|{{add 2 3}}|{{divide 1 0}}|{{percentage 1 4}}|{{formatCurrency N}}|{{formatCurrency N 'GBP'}}"),
             new { When = new DateTime(2026, 1, 2), N = 1234.5m, A = "x", Blank = "", Text = "abcdefghijkl", Items = new[] { "a", "b" } });
         Assert.True(result.IsSuccess, result.ErrorMessage);
         Assert.Equal("X", result.RenderedSubject);
-        Assert.Equal("2026-01-02|1,234.50|yes|none|abcde...|a-b|5||25.0%", result.RenderedBody);
+        Assert.Equal("2026-01-02|1,234.50|yes|none|abcde...|a-b|5||25.0%|$1,234.50|£1,234.50", result.RenderedBody);
     }
 }

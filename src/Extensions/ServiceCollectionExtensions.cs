@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Talrenia.EmailTemplate.Angular.Interfaces;
 using Talrenia.EmailTemplate.Angular.Logic;
 using Talrenia.EmailTemplate.Angular.Renderers;
@@ -79,8 +80,8 @@ public static class ServiceCollectionExtensions
         // IMemoryCache.
         services.AddMemoryCache();
         
-        // Register logic service (defaults to BaseEmailTemplateLogic)
-        services.AddScoped<IEmailTemplateLogic<TKey>, BaseEmailTemplateLogic<TKey>>();
+        // Register logic service (defaults to BaseEmailTemplateLogic unless one is registered already)
+        services.TryAddScoped<IEmailTemplateLogic<TKey>, BaseEmailTemplateLogic<TKey>>();
         services.AddScoped<IEmailTemplateService<TKey>, TService>();
 
         return services;

@@ -32,7 +32,7 @@ namespace Talrenia.EmailTemplate.Angular.Helpers
         public static Dictionary<string, FieldMetadata> ExtractHandlebarsFields(
             object? obj, 
             string prefix = "", 
-            HashSet<Type>? visitedTypes = null, 
+            HashSet<object>? visitedObjects = null, 
             int depth = 0)
         {
             var fields = new Dictionary<string, FieldMetadata>();
@@ -41,12 +41,12 @@ namespace Talrenia.EmailTemplate.Angular.Helpers
             if (obj == null || depth > 5) // Prevent infinite recursion
                 return fields;
 
-            visitedTypes ??= new HashSet<Type>();
+            visitedObjects ??= new HashSet<object>(ReferenceEqualityComparer.Instance);
 
             var objType = obj.GetType();
             
             // Check for circular references
-            if (!visitedTypes.Add(objType))
+            if (!visitedObjects.Add(obj))
                 return fields;
 
             try
@@ -93,7 +93,7 @@ namespace Talrenia.EmailTemplate.Angular.Helpers
                             }
                             else
                             {
-                                var nestedFields = ExtractHandlebarsFields(entry.Value, fieldPath, visitedTypes, depth + 1);
+                                var nestedFields = ExtractHandlebarsFields(entry.Value, fieldPath, visitedObjects, depth + 1);
                                 foreach (var kvp in nestedFields)
                                 {
                                     fields[kvp.Key] = kvp.Value;
@@ -221,7 +221,7 @@ namespace Talrenia.EmailTemplate.Angular.Helpers
                         else
                         {
                             // Recursively process complex properties
-                            var nestedFields = ExtractHandlebarsFields(propertyValue, propertyPath, visitedTypes, depth + 1);
+                            var nestedFields = ExtractHandlebarsFields(propertyValue, propertyPath, visitedObjects, depth + 1);
                             foreach (var kvp in nestedFields)
                             {
                                 // Nested entries overwrite existing ones with the same path; the
@@ -239,7 +239,7 @@ namespace Talrenia.EmailTemplate.Angular.Helpers
             }
             finally
             {
-                visitedTypes.Remove(objType);
+                visitedObjects.Remove(obj);
             }
 
             return fields;
@@ -260,9 +260,10 @@ namespace Talrenia.EmailTemplate.Angular.Helpers
         /// <summary>
         /// Extracts field information from a type for strongly-typed collections.
         /// </summary>
-        private static Dictionary<string, FieldMetadata> ExtractFieldsFromType(Type type, string parentCollectionName)
+        private static Dictionary<string, FieldMetadata> ExtractFieldsFromType(Type type, string parentCollectionName, HashSet<Type>? visitedTypes = null)
         {
             var fields = new Dictionary<string, FieldMetadata>();
+            visitedTypes ??= new HashSet<Type> { type };
             
             // Filter out properties with JsonIgnoreAttribute
             var properties = type.GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
@@ -315,12 +316,12 @@ namespace Talrenia.EmailTemplate.Angular.Helpers
                         
                         fields[property.Name] = nestedCollectionField;
                         
-                        // Recursively extract fields from nested collection item type
-                        if (!IsHandlebarsPrimitiveType(nestedItemType))
+                        // Recursively extract fields from nested collection item type, once per
+                        // item type on the path, so an item type that refers back to itself stops
+                        if (!IsHandlebarsPrimitiveType(nestedItemType) && visitedTypes.Add(nestedItemType))
                         {
-                            // Item types that refer back to themselves through a List property
-                            // recurse here with no visited set or depth limit.
-                            var nestedFields = ExtractFieldsFromType(nestedItemType, property.Name);
+                            var nestedFields = ExtractFieldsFromType(nestedItemType, property.Name, visitedTypes);
+                            visitedTypes.Remove(nestedItemType);
                             foreach (var nestedField in nestedFields)
                             {
                                 if (!fields.ContainsKey(nestedField.Key))

@@ -24,6 +24,7 @@ public class BaseEmailTemplateLogic<TKey>(
     /// time; an assembly loaded later contributes no template types to this instance.
     /// </summary>
     private readonly Dictionary<string, Type> _templateTypeMapping = DiscoverEmailViewModels();
+    private readonly HashSet<Type> _typesBeingSampled = new();
 
     public virtual async Task<IEmailTemplate<TKey>> AddEmailTemplate(IEmailTemplate<TKey> vm)
     {
@@ -390,7 +391,7 @@ public class BaseEmailTemplateLogic<TKey>(
 
         foreach (var prop in properties)
         {
-            if (!prop.CanWrite)
+            if (!prop.CanWrite || prop.GetIndexParameters().Length > 0)
                 continue;
 
             // For string properties, set the property name as the value
@@ -526,8 +527,8 @@ public class BaseEmailTemplateLogic<TKey>(
             return null;
         }
 
-        // Complex types (nested objects)
-        if (underlyingType.IsClass && !underlyingType.IsAbstract)
+        // Complex types (nested objects); a type already being built further up is left null
+        if (underlyingType.IsClass && !underlyingType.IsAbstract && !underlyingType.IsArray && _typesBeingSampled.Add(underlyingType))
         {
             // This needs a public parameterless constructor, and the new object is filled by the
             // same rules as the top-level view model.
@@ -536,6 +537,7 @@ public class BaseEmailTemplateLogic<TKey>(
             {
                 PopulateSampleData(nestedInstance);
             }
+            _typesBeingSampled.Remove(underlyingType);
             return nestedInstance;
         }
 

@@ -30,6 +30,7 @@ namespace Talrenia.EmailTemplate.Angular.Logic
         protected IEmailTemplateLogic<TKey> EmailTemplateLogic { get; }
 
         protected IEmailTemplateEngine TemplateEngine { get; }
+        private readonly HashSet<Type> _typesBeingSampled = new();
         protected BaseEmailTemplateService(
             IMemoryCache cache,
             ILogger logger,
@@ -402,7 +403,7 @@ namespace Talrenia.EmailTemplate.Angular.Logic
             
             foreach (var prop in properties)
             {
-                if (prop.CanWrite)
+                if (prop.CanWrite && prop.GetIndexParameters().Length == 0)
                 {
                     // Only List<T> gets sample items; other collection types go through
                     // GenerateSampleValue and usually stay unset.
@@ -496,14 +497,15 @@ namespace Talrenia.EmailTemplate.Angular.Logic
                 // null, so the property is left unset.
                 return enumValues.Length > 0 ? enumValues.GetValue(index % enumValues.Length) : null;
             }
-            // A self-referencing class type recurses here with no depth limit.
-            if (underlyingType.IsClass && !underlyingType.IsAbstract)
+            // A class type already being built further up is left null, so self-references stop.
+            if (underlyingType.IsClass && !underlyingType.IsAbstract && !underlyingType.IsArray && _typesBeingSampled.Add(underlyingType))
             {
                 var instance = Activator.CreateInstance(underlyingType);
                 if (instance != null)
                 {
                     PopulateSampleData(instance);
                 }
+                _typesBeingSampled.Remove(underlyingType);
                 return instance;
             }
 

@@ -77,9 +77,11 @@ namespace Talrenia.EmailTemplate.Angular.Renderers
                     if (decimal.TryParse(parameters[0]?.ToString(), out amount))
                     {
                         var currency = parameters.Length > 1 ? parameters[1]?.ToString() ?? "USD" : "USD";
-                        // Both branches pick en-US, so every amount is formatted with the en-US
-                        // currency symbol whatever code is passed; 1234.5 renders as $1,234.50.
-                        var culture = currency == "USD" ? "en-US" : "en-US";
+                        // Other codes take a culture of a region that uses that currency, English
+                        // first; an unknown code falls back to en-US. 1234.5 renders as $1,234.50.
+                        var culture = currency == "USD" ? "en-US" : CultureInfo.GetCultures(CultureTypes.SpecificCultures)
+                            .Where(c => new RegionInfo(c.Name).ISOCurrencySymbol == currency)
+                            .OrderBy(c => !c.Name.StartsWith("en-")).Select(c => c.Name).FirstOrDefault() ?? "en-US";
                         writer.WriteSafeString(amount.ToString("C", new CultureInfo(culture)));
                     }
                 }
