@@ -28,24 +28,24 @@ public class BaseEmailTemplateLogic<TKey>(
 
     public virtual async Task<IEmailTemplate<TKey>> AddEmailTemplate(IEmailTemplate<TKey> vm)
     {
-        var tmp = db.EmailTemplate.New();
-        Reflection.ReflectionCopy(vm, tmp);
+        var entity = db.EmailTemplate.New();
+        Reflection.ReflectionCopy(vm, entity);
 
-        db.EmailTemplate.Add(tmp);
+        db.EmailTemplate.Add(entity);
 
         await db.SaveChangesAsync();
 
-        return tmp;
+        return entity;
     }
 
     public virtual async Task<bool> DeleteEmailTemplate(TKey id)
     {
-        var tmp = await db.EmailTemplate.Where(t => t.IDEmailTemplate.Equals(id)).FirstOrDefaultAsync();
+        var entity = await db.EmailTemplate.Where(t => t.IDEmailTemplate.Equals(id)).FirstOrDefaultAsync();
 
-        if (tmp == null)
+        if (entity == null)
             return false;
 
-        db.EmailTemplate.Remove(tmp);
+        db.EmailTemplate.Remove(entity);
 
         await db.SaveChangesAsync();
 
@@ -61,16 +61,16 @@ public class BaseEmailTemplateLogic<TKey>(
         where TEmailTemplateViewModel : EmailTemplateViewModel<TKey, TTemplate>, new()
         where TTemplate : class, IEmailTemplate<TKey>, new()
     {
-        var tmp = await db.EmailTemplate.Where(t => t.IDEmailTemplate.Equals(id)).FirstOrDefaultAsync(cancellationToken);
+        var entity = await db.EmailTemplate.Where(t => t.IDEmailTemplate.Equals(id)).FirstOrDefaultAsync(cancellationToken);
 
-        if (tmp == null)
+        if (entity == null)
             return default;
 
         var result = new TEmailTemplateViewModel();
         var content = new TTemplate();
         // The returned view model wraps a new TTemplate filled from the tracked entity, so edits
         // to it are not tracked by the context.
-        Reflection.ReflectionCopy(tmp, content);
+        Reflection.ReflectionCopy(entity, content);
         result.EmailTemplate = content;
 
         return result;
@@ -83,16 +83,16 @@ public class BaseEmailTemplateLogic<TKey>(
 
     public virtual async Task<IEmailTemplate<TKey>> SaveEmailTemplate(IEmailTemplate<TKey> vm)
     {
-        var tmp = await db.EmailTemplate.Where(t => t.IDEmailTemplate.Equals(vm.IDEmailTemplate)).FirstOrDefaultAsync();
+        var entity = await db.EmailTemplate.Where(t => t.IDEmailTemplate.Equals(vm.IDEmailTemplate)).FirstOrDefaultAsync();
 
         // An id that matches no row is treated as new and added, so saving doubles as insert.
-        if (tmp != null)
+        if (entity != null)
         {
-            Reflection.ReflectionCopy(vm, tmp);
+            Reflection.ReflectionCopy(vm, entity);
 
             await db.SaveChangesAsync();
 
-            return tmp;
+            return entity;
         }
         else
         {
@@ -220,35 +220,35 @@ public class BaseEmailTemplateLogic<TKey>(
 
     public virtual ModelStateTracker ValidateEmailTemplate(IEmailTemplate<TKey> emailTemplate)
     {
-        var viewMod = new ModelStateTracker();
+        var modelState = new ModelStateTracker();
 
         if (string.IsNullOrWhiteSpace(emailTemplate.Title))
         {
-            viewMod.AddModelError("Title", "Title is required");
+            modelState.AddModelError("Title", "Title is required");
         }
 
         if (string.IsNullOrWhiteSpace(emailTemplate.Subject))
         {
-            viewMod.AddModelError("Subject", "Subject is required");
+            modelState.AddModelError("Subject", "Subject is required");
         }
 
         if (string.IsNullOrWhiteSpace(emailTemplate.EmailBody))
         {
-            viewMod.AddModelError("EmailBody", "Email body is required");
+            modelState.AddModelError("EmailBody", "Email body is required");
         }
 
         // Validate template syntax
         if (!string.IsNullOrWhiteSpace(emailTemplate.Subject) && !templateRenderer.ValidateTemplate(emailTemplate.Subject, out var subjectError))
         {
-            viewMod.AddModelError("Subject", $"Invalid template syntax: {subjectError}");
+            modelState.AddModelError("Subject", $"Invalid template syntax: {subjectError}");
         }
 
         if (!string.IsNullOrWhiteSpace(emailTemplate.EmailBody) && !templateRenderer.ValidateTemplate(emailTemplate.EmailBody, out var bodyError))
         {
-            viewMod.AddModelError("EmailBody", $"Invalid template syntax: {bodyError}");
+            modelState.AddModelError("EmailBody", $"Invalid template syntax: {bodyError}");
         }
 
-        return viewMod;
+        return modelState;
     }
 
     public virtual async Task<EmailTemplateValidationResult> ValidateTemplateContent(string? subject, string? body)

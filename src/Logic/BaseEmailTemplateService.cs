@@ -375,11 +375,11 @@ namespace Talrenia.EmailTemplate.Angular.Logic
             // Template types are view models marked with EmailViewModelAttribute; the attribute's
             // Name wins, otherwise the class name with "ViewModel" removed is used, so
             // "OrderViewModel" maps to "Order".
-            var templatesType = TypeLoader.Instance.FindTypesWithAttribute<EmailViewModelAttribute>();
+            var templateTypes = TypeLoader.Instance.FindTypesWithAttribute<EmailViewModelAttribute>();
 
             // First throws InvalidOperationException when no type matches, and the names are
             // compared case-sensitively.
-            var type = templatesType.First(t =>
+            var type = templateTypes.First(t =>
             {
                 var attr = (EmailViewModelAttribute) t.Type.GetCustomAttributes(typeof(EmailViewModelAttribute), false).First();
                 var templateName = !string.IsNullOrEmpty(attr.Name) ? attr.Name : t.Type.Name.Replace("ViewModel", "");
