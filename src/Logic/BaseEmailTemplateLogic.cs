@@ -98,8 +98,7 @@ public class BaseEmailTemplateLogic<TKey>(
         {
             // AddEmailTemplate copies the incoming values onto a fresh entity from New() and saves
             // it.
-            var newTemplate = await AddEmailTemplate(vm);
-            return newTemplate;
+            return await AddEmailTemplate(vm);
         }
     }
 
@@ -153,8 +152,7 @@ public class BaseEmailTemplateLogic<TKey>(
             return [];
 
         // Extract fields from Handlebars template using reflection
-        var fields = await GetTemplateFieldsFromType(template.EmailTemplateType);
-        return fields;
+        return await GetTemplateFieldsFromType(template.EmailTemplateType);
     }
 
     public virtual async Task<List<EmailTemplateField>> GetTemplateFieldsFromType(string templateType)
@@ -474,7 +472,7 @@ public class BaseEmailTemplateLogic<TKey>(
         if (underlyingType == typeof(decimal))
         {
             // Index 0 gives 10.50 and index 1 gives 21.00.
-            return (decimal)(index + 1) * 10.50m;
+            return (index + 1) * 10.50m;
         }
 
         if (underlyingType == typeof(double))

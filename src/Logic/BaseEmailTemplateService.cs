@@ -464,7 +464,7 @@ namespace Talrenia.EmailTemplate.Angular.Logic
             }
             if (underlyingType == typeof(decimal))
             {
-                return (decimal)(index + 1) * 10.50m;
+                return (index + 1) * 10.50m;
             }
             if (underlyingType == typeof(double))
             {

@@ -358,11 +358,10 @@ namespace Talrenia.EmailTemplate.Angular.Renderers
                 var compiledTemplate = this.handlebars.Compile(template);
                 
                 // Test compilation with empty data
-                var testData = new { };
                 // Compiling alone does not run helpers, so the template is also executed once with
                 // an empty object to surface runtime failures; helpers then see missing values as
                 // null or undefined and take their no-input paths.
-                compiledTemplate(testData);
+                compiledTemplate(new { });
                 
                 return true;
             }
